@@ -71,7 +71,7 @@ namespace SyncLib
 
         private HTTPRequest GetModicationTimeRequest()
         {
-            return HTTP.GetRequest(apiurl + "/getmtime?id=" + id, "", HTTPResponseTypes.JSON);
+            return HTTP.GetRequest(apiurl + "/getmtime?id=" + id, "");
         }
 
         private static OperationResult<long> ParseModificationTimeResponse(HTTPRequest r, string loc = "modification time response JSON")
@@ -94,7 +94,7 @@ namespace SyncLib
         private HTTPRequest GetSyncFilesInformationRequest()
         {
             // The file list may arrive compressed.
-            return HTTP.GetRequest(apiurl + "/getinfo?id=" + id, "", HTTPResponseTypes.JSON).SetExtraParams(p =>
+            return HTTP.GetRequest(apiurl + "/getinfo?id=" + id, "").SetExtraParams(p =>
             {
                 p.AllowDecompression(true);
             });
@@ -214,7 +214,7 @@ namespace SyncLib
         private HTTPRequest GetDownloadFileRequest(string path, Action<string, long, long> progress)
         {
             // Each file is fetched as its relative path plus ".gz" under dlroot.
-            return HTTP.BinaryRequest(dlroot + "/" + path+".gz", "", HTTPResponseTypes.Binary).SetExtraParams(p =>
+            return HTTP.BinaryRequest(dlroot + "/" + path+".gz", "").SetExtraParams(p =>
             {
                 // Passes the transfer's progress on, tagged with the file path.
                 p.UploadProgress += (done, total, elapsed) => { progress(path,done,total); };

@@ -118,7 +118,7 @@ namespace StockSubmitter.Net
     }
 
     /// <summary>
-    /// Values are explicit and run 0 to 70; the default value is WrongLoginInformation, and new
+    /// Values are explicit and run 0 to 72; the default value is WrongLoginInformation, and new
     /// members need unused numbers.
     /// </summary>
     public enum ErrorTypes
@@ -193,7 +193,9 @@ namespace StockSubmitter.Net
         ProtocolError = 67,
         NetworkError = 68,
         Timeout = 69,
-        OperationError = 70
+        OperationError = 70,
+        AgencyForbidden = 71,
+        Pond5IPFlagged = 72
     }
 
     /// <summary>
@@ -234,7 +236,8 @@ namespace SyncLib.FS
         ReadCached = 1,
         Write = 2,
         Append = 3,
-        Dummy = 4
+        Dummy = 4,
+        ReadLongCommit = 5
     }
 
     enum FileAccessorOperations

@@ -1516,6 +1516,43 @@ namespace StockSubmitter.Common
       return true;
     }
 
+    /// <summary>
+    /// JSON types that each value type may come from; a type not listed here takes any token.
+    /// </summary>
+    static readonly Dictionary<Type, JTokenType[]> tokentypes = new Dictionary<Type, JTokenType[]>()
+    {
+      { typeof(string), new[] { JTokenType.String } },
+      { typeof(int), new[] { JTokenType.Integer } },
+      { typeof(long), new[] { JTokenType.Integer } },
+      { typeof(double), new[] { JTokenType.Float, JTokenType.Integer } },
+      { typeof(bool), new[] { JTokenType.Boolean } },
+      { typeof(DateTime), new[] { JTokenType.Date } },
+      { typeof(JObject), new[] { JTokenType.Object } },
+      { typeof(JArray), new[] { JTokenType.Array } }
+    };
+
+    public static bool CheckTokenType<T>(JToken? token, string info, string stockid, HTTPRequest r, out T? value, ref OperationError? error, IOperationImage? img, bool allownullvalue)
+    {
+      value = default;
+      if (token?.Type == JTokenType.Null && allownullvalue)
+        return true;
+      if (token == null || token.Type == JTokenType.Null || (tokentypes.TryGetValue(typeof(T), out var types) && !types.Contains(token.Type)))
+      {
+        error = new OperationError(ErrorTypes.ParseError, "Invalid type of token " + token?.Path + " (" + (token?.Type.ToString() ?? "null") + " instead of " + typeof(T).Name + " ) in JSON " + info, r, stockid, img, false);
+        return false;
+      }
+      try
+      {
+        value = token is T t ? t : token.ToObject<T>();
+        return true;
+      }
+      catch (Exception ex)
+      {
+        error = new OperationError(ErrorTypes.ParseError, "Unable to convert token " + token.Path + " to " + typeof(T).Name + " in JSON " + info + ": " + ex.Message, r, stockid, img, false);
+        return false;
+      }
+    }
+
     public static bool CheckToken<T>(JToken? obj, string token, string info, string stockid, HTTPRequest r, [NotNullWhen(returnValue: true)] out T? value, [NotNullWhen(returnValue: false)] ref OperationError? error, IOperationImage? img = null, bool ignorecase = false, bool allownullvalue = false)
     {
       if (obj == null)

@@ -187,7 +187,7 @@ namespace StockSubmitter.Net
         /// Requests with an upload progress handler, or marked long, are passed to the manager with
         /// the long flag set.
         /// </summary>
-        public static async Task<SyncLib.HTTPRequestResult> Exec(HTTPRequest req, CancellationToken token, bool preservedata = false)
+        public static async Task<HTTPRequestResult> Exec(HTTPRequest req, CancellationToken token, bool preservedata = false)
         {
             var mode = await mgr.Execute(req, req.Parameters.HasUploadProgressHandler || req.Parameters.IsLong, token, preservedata).ConfigureAwait(false);
             return mode;
@@ -214,7 +214,7 @@ namespace StockSubmitter.Net
         /// </summary>
         public static async Task<OperationResult<HTTPRequest>> RunRequestRetryOnTimeoutOrInternalError(HTTPRequest r, int retries, string stockid, CancellationToken token)
         {
-            SyncLib.HTTPRequestResult res = SyncLib.HTTPRequestResult.Success;
+            HTTPRequestResult res = HTTPRequestResult.Success;
             for (int i = 0; i < retries; i++)
             {
                 if (i > 0)

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Net.Security;
-using static SyncLib.Filename;
 using Debug = SyncLib.Debug;
 using System.Globalization;
 using System.Security.Authentication;
@@ -100,7 +99,8 @@ namespace StockSubmitter.Net {
 
 			this.locker = new object();
 			this.worker = new Thread(Worker);
-			this.worker.SetApartmentState(ApartmentState.STA);
+			if(OperatingSystem.IsWindows())
+				this.worker.SetApartmentState(ApartmentState.STA);
 			this.worker.IsBackground=true;
 			this.worker.Start();
 		}

@@ -324,7 +324,7 @@ namespace StockSubmitter.Net
         /// post must not be null. An empty dictionary builds no body and leaves IsPOST false, so
         /// the request goes out as GET.
         /// </summary>
-        public HTTPRequestParams(string url, Dictionary<string, object> post, bool multipart, string cookieid, int conntimeout, int timeout, bool binary)
+        public HTTPRequestParams(string url, Dictionary<string, object> post, bool multipart, string cookieid, int conntimeout, int timeout, bool binary = false)
         {
             URL = url;
             CookieID = cookieid;
@@ -350,7 +350,7 @@ namespace StockSubmitter.Net
         /// <summary>
         /// The caller's array is stored, not copied, and is sent with PUT.
         /// </summary>
-        public HTTPRequestParams(string url, byte[] data, bool text, string cookieid, int conntimeout, int timeout, bool binary)
+        public HTTPRequestParams(string url, byte[] data, bool text, string cookieid, int conntimeout, int timeout, bool binary = false)
         {
             URL = url;
             CookieID = cookieid;
@@ -363,7 +363,7 @@ namespace StockSubmitter.Net
             IsPUT = true;
         }
 
-        public HTTPRequestParams(string url, Stream datastream, bool text, string cookieid, int conntimeout, int timeout, bool binary)
+        public HTTPRequestParams(string url, Stream datastream, bool text, string cookieid, int conntimeout, int timeout, bool binary = false)
         {
             URL = url;
             CookieID = cookieid;
@@ -529,6 +529,30 @@ namespace StockSubmitter.Net
             }
 
             return ss.ToString();
+        }
+
+        /// <summary>
+        /// The body as readable text for logs: form fields URL-encoded, multipart fields through
+        /// GetPostFormatted, a string body as it is, bytes or a stream only by their length.
+        /// </summary>
+        public string GetPostForReport()
+        {
+            if (PostFields != null && PostFields.Count > 0)
+            {
+                return MultiPart ? GetPostFormatted() : GetPostURLEncoded();
+            }
+
+            if (postformatted != null)
+            {
+                return postformatted;
+            }
+
+            if (Post != null)
+            {
+                return "<" + Post.Length.ToString(CultureInfo.InvariantCulture) + " bytes>";
+            }
+
+            return PostStream == null ? "" : "<stream of " + PostStream.Length.ToString(CultureInfo.InvariantCulture) + " bytes>";
         }
 
         /// <summary>

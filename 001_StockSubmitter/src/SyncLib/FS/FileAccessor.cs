@@ -90,7 +90,7 @@ namespace SyncLib.FS
 			{
 				lock (locker)
 				{
-					LogOperation(exclusive ? FileAccessorOperations.ObtainExclusiveLock : FileAccessorOperations.ObtainSharedLock, id);
+					LogOperation(exclusive ? FileAccessorOperations.ObtainLockExclusive : FileAccessorOperations.ObtainLock, id);
 					if (!locks.ContainsKey(id))
 					{
 						locks[id] = new object();
