@@ -219,7 +219,7 @@ namespace SyncLib
 				}
 				// Inserting at the front puts downloaded copies, in reverse order, ahead of remove
 				// and inline copy steps.
-				ctaskitems.Insert(0, new SyncCompletionTaskItem(SyncCompletionTaskItemTypes.Copy, Path.Combine(trgpath, diff[diffidx].Path.Replace("/", "\\")), Path.Combine(task.BasePath, diff[diffidx].Path.Replace("/", "\\"))));
+				ctaskitems.Insert(0, new SyncCompletionTaskItem(SyncCompletionTaskItemTypes.Copy, Path.Combine(trgpath, diff[diffidx].Path.Replace('/', Path.DirectorySeparatorChar)), Path.Combine(task.BasePath, diff[diffidx].Path.Replace('/', Path.DirectorySeparatorChar))));
 			}
 			log?.Invoke("All files downloaded successfully.");
 			return new StockSubmitter.Net.OperationResult<SyncCompletionTaskItem[]>(ctaskitems.ToArray());

@@ -53,12 +53,12 @@ public class DTrace {
         lock (lastmessages) {
             lastmessages.Enqueue(m);
             if (lastmessages.Count > lastmessagecount) lastmessages.Dequeue();
-        }
 
-        // The writer is flushed on every line, so the file or memory stream holds each message as
-        // soon as Log returns.
-        sw.WriteLine(m);
-        sw.Flush();
+            // The writer is flushed on every line, so the file or memory stream holds each message
+            // as soon as Log returns. It is not thread-safe, so it is written under the lock.
+            sw.WriteLine(m);
+            sw.Flush();
+        }
     }
 
     public static void Log(string section, string message) => Log(new DTraceMessage(section, message));
