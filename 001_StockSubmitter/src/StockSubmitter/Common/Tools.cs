@@ -409,7 +409,7 @@ namespace StockSubmitter.Common
         DTrace.Log("EPS", "Got IndexOutOfRange exception in GetNextFragmentPosition(" + buffer.Length.ToString(CultureInfo.InvariantCulture) + " bytes, " + frags.Length.ToString(CultureInfo.InvariantCulture) + " chars, " + fbytes.Length.ToString(CultureInfo.InvariantCulture) + " bytes, " + fbytes2.Length.ToString(CultureInfo.InvariantCulture) + " bytes, " + ignore.Length.ToString(CultureInfo.InvariantCulture) + " bools, enc, " + from.ToString(CultureInfo.InvariantCulture) + "); i = " + i.ToString(CultureInfo.InvariantCulture) + ", p = " + p.ToString(CultureInfo.InvariantCulture) + ", len = " + l.ToString(CultureInfo.InvariantCulture) + ", scnt = " + scnt.ToString(CultureInfo.InvariantCulture));
         throw;
       }
-      if (p != l - 2)
+      if (p < l - 2)
       {
         fidx = i;
         return p;

@@ -225,7 +225,7 @@ namespace StockSubmitter.Net
             {
                 holder = new CookieHolder(arr);
             }
-            catch (JsonException je)
+            catch (Common.JsonFormatException je)
             {
                 DTrace.Log("Cookie", "Cannot import cookies JSON: " + je.Message);
                 return;

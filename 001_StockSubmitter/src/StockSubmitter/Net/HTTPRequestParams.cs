@@ -406,7 +406,7 @@ namespace StockSubmitter.Net
                 }
                 else
                 {
-                    url = targeturi.Scheme + "://" + targeturi.Host + url;
+                    url = targeturi.Scheme + "://" + targeturi.Authority + url;
                 }
             }
 
