@@ -1531,6 +1531,10 @@ namespace StockSubmitter.Common
       { typeof(JArray), new[] { JTokenType.Array } }
     };
 
+    /// <summary>
+    /// Passes when the token's JSON type fits T and its value converts to T; a JSON null passes,
+    /// as default(T), only with allownullvalue. Otherwise error is set to a ParseError.
+    /// </summary>
     public static bool CheckTokenType<T>(JToken? token, string info, string stockid, HTTPRequest r, out T? value, ref OperationError? error, IOperationImage? img, bool allownullvalue)
     {
       value = default;
