@@ -44,11 +44,9 @@ namespace UpdateFinisherCore
                 // File.Move fails if the target folder does not exist.
                 if (!Directory.Exists(Path.GetDirectoryName(dstpath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(dstpath));
-                // This File.Move overload does not overwrite, so an existing target is deleted
-                // first.
-                if (File.Exists(dstpath))
-                    File.Delete(dstpath);
-                File.Move(list[i]["srcpath"].Value<string>(), dstpath);
+                // An existing target is replaced by the move itself, so a move that fails leaves
+                // it in place.
+                File.Move(list[i]["srcpath"].Value<string>(), dstpath, true);
             }
         }
         

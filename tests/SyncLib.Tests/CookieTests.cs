@@ -39,6 +39,9 @@ public class CookieTests
         });
 
         Assert.Equal("s=long", Header(holder, "http://www.example.com/"));
+        var nulled = new CookieHolder(new[] { new Cookie("n", "1", "/", "ss") });
+        Assert.Equal("", Header(nulled, "http://a.ss/"));
+        Assert.Equal("|FALSE|/|FALSE|0|n|1", nulled.GetCookiesDump());
     }
 
     [Fact]
@@ -62,7 +65,7 @@ public class CookieTests
     {
         var dir = Engine.TempDir();
         var jar = new CookieJar(dir);
-        jar.PutCookieCollection("acc", new CookieHolder(new[] { new Cookie("sid", "abc", "/a/b", "example.com") { Secure = true } }));
+        jar.PutCookieCollection("acc", new CookieHolder(new[] { new Cookie("sid", "abc", "/a/b", "example.com") { Secure = true }, new Cookie("d", "1", "/c/d", ".shop.example.com") }));
 
         jar.ExportData("acc", Path.Combine(dir, "cookies.txt"));
 
@@ -70,6 +73,7 @@ public class CookieTests
         Assert.Equal("# Netscape HTTP Cookie File", lines[0]);
         Assert.Equal("", lines[3]);
         Assert.Equal(".example.com\tTRUE\t/a/\tTRUE\t0\tsid\tabc", lines[4]);
+        Assert.Equal(".shop.example.com\tTRUE\t/c/\tFALSE\t0\td\t1", lines[5]);
     }
 
     [Fact]

@@ -25,7 +25,22 @@ public class FileAccessTests
         second.ReleaseFile();
         var third = new FileAccessor(path, FileAccessorModes.ReadCached);
         Assert.Equal("new", Read(third));
+        var writer = new FileAccessor(path, FileAccessorModes.Write, TimeSpan.FromSeconds(1));
+        writer.Stream.Write("newer"u8);
+        writer.ReleaseFile();
+        var fourth = new FileAccessor(path, FileAccessorModes.ReadCached);
+        Assert.Equal("newer", Read(fourth));
         third.ReleaseFile();
+        fourth.ReleaseFile();
+    }
+
+    [Fact]
+    public void MissingFileReadCachedLeavesThePathUnlocked()
+    {
+        var path = Path.Combine(dir, "missing.txt");
+
+        Assert.Throws<FileNotFoundException>(() => new FileAccessor(path, FileAccessorModes.ReadCached));
+        new FileAccessor(path, FileAccessorModes.Write, TimeSpan.FromMilliseconds(300)).ReleaseFile();
     }
 
     [Fact]

@@ -71,6 +71,17 @@ public class HttpEngineTests
         Assert.Equal(Convert.ToBase64String(data), r.ResultData.Response);
         Assert.Equal(3, reports.Count);
         Assert.Equal((data.Length, data.Length), reports[^1]);
+        var trickled = await Exec(HTTP.PutRequest(srv.Url, new Trickle(data), false, cookieid));
+        Assert.Equal(Convert.ToBase64String(data), trickled.ResultData.Response);
+    }
+
+    /// <summary>
+    /// A stream that, like a network or compressed one, returns fewer bytes than asked for.
+    /// </summary>
+    sealed class Trickle(byte[] data) : MemoryStream(data)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1000)]);
     }
 
     [Fact]

@@ -25,7 +25,8 @@ public class RequestParamsTests
 
     [Theory]
     [MemberData(nameof(Methods))]
-    public void MethodFollowsTheFlagsInOrder(HTTPRequestParams p, string method) => Assert.Equal(method, p.Method.Method);
+    public void MethodFollowsTheFlagsInOrder(HTTPRequestParams p, string method) =>
+        Assert.Equal((method, method), (p.Method.Method, new HTTPRequestParams(p).Method.Method));
 
     [Fact]
     public void FormFieldsAreJoinedWithAndWithoutTheTrailingAmpersand()
@@ -90,6 +91,9 @@ public class RequestParamsTests
 
         Assert.Equal(("text/html", "https://ref.example.com/", "Agent", "gzip, deflate"), (next.Accept, next.Referer, next.UserAgent, next.CustomHeaders["Accept-Encoding"]));
         Assert.Equal(new[] { "DNT: 1", "Accept-Encoding: gzip, deflate", "Accept: text/html" }, next.CustomHeaderStrings);
+        prev.Parameters.AddCustomHeader("Authorization", "Bearer t");
+        Assert.Equal("Bearer t", HTTP.GetParams(url, "").RedirectedFrom(prev).CustomHeaders["Authorization"]);
+        Assert.Equal(new[] { "DNT", "Accept-Encoding" }, HTTP.GetParams("https://other.com/", "").RedirectedFrom(prev).CustomHeaders.Keys);
     }
 
     [Theory]

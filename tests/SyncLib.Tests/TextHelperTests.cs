@@ -84,6 +84,39 @@ public class TextHelperTests
     }
 
     [Fact]
+    public void GzipHeldInAStringIsDecompressed()
+    {
+        using var ms = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest))
+            gz.Write("héllo"u8);
+        var gzip = Encoding.Latin1.GetString(ms.ToArray());
+
+        Assert.Equal(("héllo", "héllo"), (Tools.GzipDecompress(gzip), SyncAPI.GzipDecompress(gzip)));
+    }
+
+    [Fact]
+    public void CookieAndCustomVariableStringsKeepEveryPart()
+    {
+        string err = null;
+
+        Assert.Equal(new Dictionary<string, string> { ["DSID"] = "", ["aam"] = "1" },
+            Tools.ParseCookieString("DSID=; path=/evil; domain=.reuters.com; expires=Thu, 01-Jan-70 00:00:10 GMT, aam=1; path=/; domain=reuters.com; expires=Thu, 14-Apr-16 15:14:00 GMT"));
+        Assert.Equal("1=2", Tools.ParseGACCustomVariable("1, 2 ", ref err));
+        Assert.Equal("a=b%20c", Tools.ParseGACCustomVariable("'a', \"b c\"", ref err));
+        Assert.Null(err);
+    }
+
+    [Fact]
+    public void ShuffleKeepsEveryElement()
+    {
+        var arr = new[] { 1, 1, 2 };
+
+        Tools.Shuffle(arr);
+
+        Assert.Equal(new[] { 1, 1, 2 }, arr.Order());
+    }
+
+    [Fact]
     public void SoapValuesFollowTheirReferences()
     {
         var doc = XDocument.Parse("<Envelope><Body><ConfigurationManager><name>abc</name><ref href=\"#id1\"/><typeof_x>skip</typeof_x><lost href=\"#none\"/></ConfigurationManager><item id=\"id1\">referenced</item></Body></Envelope>");

@@ -35,6 +35,7 @@ public class UpdateFinisherTests
         var dir = Engine.TempDir();
         File.WriteAllText(Path.Combine(dir, "a.txt"), "A");
         File.WriteAllText(Path.Combine(dir, "keep.txt"), "K");
+        File.WriteAllText(Path.Combine(dir, "c.txt"), "C");
         var list = WriteList(dir,
             Step(0, Path.Combine(dir, "a.txt"), Path.Combine(dir, "b.txt")),
             Step(0, Path.Combine(dir, "missing.txt"), Path.Combine(dir, "c.txt")),
@@ -44,6 +45,7 @@ public class UpdateFinisherTests
 
         Assert.Equal("A", File.ReadAllText(Path.Combine(dir, "b.txt")));
         Assert.True(File.Exists(Path.Combine(dir, "keep.txt")));
+        Assert.Equal("C", File.ReadAllText(Path.Combine(dir, "c.txt")));
         Assert.True(File.Exists(list));
     }
 }

@@ -170,7 +170,8 @@ namespace SyncLib
 
         public static string GzipDecompress(string gzip)
         {
-            return System.Text.Encoding.UTF8.GetString(GzipDecompress(System.Text.Encoding.UTF8.GetBytes(gzip)));
+            // Each character of the string stands for one byte of the gzip data.
+            return System.Text.Encoding.UTF8.GetString(GzipDecompress(System.Text.Encoding.Latin1.GetBytes(gzip)));
         }
 
         /// <summary>

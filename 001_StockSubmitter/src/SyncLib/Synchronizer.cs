@@ -144,7 +144,8 @@ namespace SyncLib
 					ttotal += diff[i].Size;
 			progress(tdone, ttotal);
 			log?.Invoke("Downloading files...");
-			var ftotal = len;
+			// Only downloads report files done, so remove and inline entries are kept out of it.
+			var ftotal = Array.FindAll(diff, d => d.Size != -1L && d.Content == null).Length;
 			for (int i = 0; i < len; i++)
 			{
 				if (diff[i].Size == -1L)
@@ -160,13 +161,18 @@ namespace SyncLib
 					);
 					continue;
 				}
-				totalidx[diff[i].Path] = diff[i].Size;
+				// Downloads already started report under the lock, so these are written under it too.
+				lock (locker)
+					totalidx[diff[i].Path] = diff[i].Size;
 				if (diff[i].Content != null)
 				{
 					var trgfp = Path.Combine(trgpath, diff[i].Path);
 					FS.FSTools.WriteFile(Encoding.UTF8.GetBytes(diff[i].Content),trgfp);
-					doneidx[diff[i].Path]=diff[i].Size;
-					tdone += diff[i].Size;
+					lock (locker)
+					{
+						doneidx[diff[i].Path]=diff[i].Size;
+						tdone += diff[i].Size;
+					}
 					ctaskitems.Add
 					(
 						new SyncCompletionTaskItem
@@ -179,7 +185,8 @@ namespace SyncLib
 					continue;
 				}
 				// Starts at zero so the first report adds its full count.
-				doneidx[diff[i].Path] = 0;
+				lock (locker)
+					doneidx[diff[i].Path] = 0;
 				diffindexes.Add(i);
 				tasks.Add(api.DownloadFile(trgpath, diff[i].Path, delegate (string fp, long done, long total)
 				{

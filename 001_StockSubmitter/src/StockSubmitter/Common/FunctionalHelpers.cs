@@ -227,11 +227,18 @@ namespace StockSubmitter.Common
         /// </summary>
         public static async Task<TResult> Wrapped<TResult>(this Task<TResult> task, Action<bool> wrapper)
         {
-            // The wrapper gets true before the task is awaited and false after it completes.
+            // The wrapper gets true before the task is awaited and false after it completes, fails
+            // or is cancelled.
             wrapper(true);
-            TResult result = await task.ConfigureAwait(false);
-            wrapper(false);
-            return result;
+            try
+            {
+                TResult result = await task.ConfigureAwait(false);
+                return result;
+            }
+            finally
+            {
+                wrapper(false);
+            }
         }
 
         #region String Helpers

@@ -359,13 +359,17 @@ namespace StockSubmitter.Common
     {
       if (s == null && name != null)
         DTrace.Log("Submit", "URLEncode is called with a null parameter. Name = " + name);
-      int l = s.Length, i;
+      int l = s.Length, i, n;
       // there is a limit for the length of url-encodable strings:
       if (l > 65000)
       {
         var result = new StringBuilder();
-        for (i = 0; i < l; i += 65000)
-          result.Append(Uri.EscapeDataString(i + 65000 < l ? s.Substring(i, 65000) : s[i..]).Replace("%20", "+",StringComparison.Ordinal).Replace("\'", "%27", StringComparison.Ordinal).Replace("~","%7E", StringComparison.Ordinal));
+        for (i = 0; i < l; i += n)
+        {
+          // A slice never ends between the two halves of a surrogate pair.
+          n = i + 65000 < l && char.IsHighSurrogate(s[i + 64999]) ? 64999 : 65000;
+          result.Append(Uri.EscapeDataString(i + n < l ? s.Substring(i, n) : s[i..]).Replace("%20", "+",StringComparison.Ordinal).Replace("\'", "%27", StringComparison.Ordinal).Replace("~","%7E", StringComparison.Ordinal));
+        }
         return result.ToString();
       }
       return Uri.EscapeDataString(s).Replace("%20", "+", StringComparison.Ordinal).Replace("\'", "%27", StringComparison.Ordinal).Replace("~", "%7E", StringComparison.Ordinal);
@@ -703,7 +707,8 @@ namespace StockSubmitter.Common
 
     public static string GzipDecompress(string gzip)
     {
-      return System.Text.Encoding.UTF8.GetString(GzipDecompress(System.Text.Encoding.UTF8.GetBytes(gzip)));
+      // Each character of the string stands for one byte of the gzip data.
+      return System.Text.Encoding.UTF8.GetString(GzipDecompress(System.Text.Encoding.Latin1.GetBytes(gzip)));
     }
 
     public static bool CheckJSONField(JToken token, JTokenType type, string name, string position, HTTPRequest r, string stockid, IOperationImage img, ref OperationError error)
@@ -868,11 +873,19 @@ namespace StockSubmitter.Common
       if (!string.IsNullOrEmpty(s))
       {
         var parts = s.Split(';');
+        var first = true;
         for (int i = 0, l = parts.Length; i < l; i++)
         {
-          var j = parts[i].IndexOf('=', StringComparison.Ordinal);
-          if (j >= 1)
-            result[parts[i].Substring(0, j).Trim()] = parts[i].Substring(j + 1).Trim();
+          // Only the first pair of each cookie is kept; the others are its attributes. A comma
+          // followed by a pair starts the next cookie, while one inside an expires date does not.
+          var pieces = parts[i].Split(',');
+          for (int k = 0; k < pieces.Length; k++)
+          {
+            var j = pieces[k].IndexOf('=', StringComparison.Ordinal);
+            if (j >= 1 && (first || k > 0))
+              result[pieces[k].Substring(0, j).Trim()] = pieces[k].Substring(j + 1).Trim();
+            first = first && j < 1;
+          }
         }
       }
       return result;
@@ -1045,15 +1058,15 @@ namespace StockSubmitter.Common
     {
       var rnd = new Random();
       var l = arr.Length;
-      var idx = new Dictionary<T, int>();
+      var idx = new Dictionary<int, T>();
       if (l == 0)
         return;
       int pos = 0;
       foreach (var x in arr.OrderByDescending(k => rnd.Next()))
-        idx[x] = pos++;
+        idx[pos++] = x;
       pos = 0;
-      foreach (var y in idx.Keys.OrderByDescending(k => idx[k]))
-        arr[pos++] = y;
+      foreach (var y in idx.Keys.OrderByDescending(k => k))
+        arr[pos++] = idx[y];
     }
 
     public static Dictionary<T,bool> BuildArrayIndex<T>(T[] arr)
@@ -1335,7 +1348,7 @@ namespace StockSubmitter.Common
             continue;
         }
       }
-      if (state == GACCVParseState.PartNotQuoted)
+      if (state == GACCVParseState.PartNotQuoted || state == GACCVParseState.PartFinished)
       {
         parts.Add(tokenpart.ToString());
         state = GACCVParseState.PartFinished;

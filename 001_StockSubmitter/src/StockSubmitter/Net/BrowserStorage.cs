@@ -66,7 +66,7 @@ internal class BrowserStorage {
     /// PutData or RemoveVariable stores it, each call reparses the file and returns a new object.
     /// </summary>
     public JObject? GetStorageData(string key) {
-        if (cache.ContainsKey(key)) return cache[key];
+        lock (locker) if (cache.TryGetValue(key, out var cached)) return cached;
         var path = GetStorageFilePath(key);
         if (File.Exists(path)) return LoadStorageFile(path);
         return null;

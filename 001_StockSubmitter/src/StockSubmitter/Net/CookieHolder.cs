@@ -247,7 +247,7 @@ namespace StockSubmitter.Net
                 // The flag column is TRUE when the domain starts with '.'. Expires at
                 // DateTime.MinValue has zero ticks and is written as 0, which the dump constructor
                 // reads back as a session cookie.
-                return string.Join('|', cookie.Domain, cookie.Domain[0] == '.' ? "TRUE" : "FALSE", path, cookie.Secure ? "TRUE" : "FALSE", cookie.Expires.Ticks == 0 ? 0 : Math.Round(cookie.Expires.Subtract(DateTime.Parse("Jan 1, 1970 00:00:00 GMT", CultureInfo.InvariantCulture)).TotalSeconds), cookie.Name, cookie.Value);
+                return string.Join('|', cookie.Domain, cookie.Domain.StartsWith('.') ? "TRUE" : "FALSE", path, cookie.Secure ? "TRUE" : "FALSE", cookie.Expires.Ticks == 0 ? 0 : Math.Round(cookie.Expires.Subtract(DateTime.Parse("Jan 1, 1970 00:00:00 GMT", CultureInfo.InvariantCulture)).TotalSeconds), cookie.Name, cookie.Value);
             }));
         }
 
@@ -264,7 +264,7 @@ namespace StockSubmitter.Net
                 }
                 else
                 {
-                    string[] mypathsegm, pathsegm = new Uri("http://" + cookie.Domain + cookie.Path).Segments;
+                    string[] mypathsegm, pathsegm = new Uri("http://" + cookie.Domain.Trim().Trim('.') + cookie.Path).Segments;
                     mypathsegm = new string[pathsegm.Length - 1];
                     Array.Copy(pathsegm, mypathsegm, pathsegm.Length - 1);
                     path = string.Join("", mypathsegm);
@@ -272,7 +272,7 @@ namespace StockSubmitter.Net
 
                 // Every domain is written with a leading '.', so the include-subdomains column is
                 // always TRUE.
-                if (cookie.Domain[0] == '.')
+                if (cookie.Domain.StartsWith('.'))
                 {
                     domain = cookie.Domain;
                 }
@@ -362,9 +362,9 @@ namespace StockSubmitter.Net
                     }
                     else if (N == "EXPIRES")
                     {
-                        // TryParse uses the current culture, so an unreadable date leaves Expires
+                        // TryParse uses the invariant culture, so an unreadable date leaves Expires
                         // unset.
-                        if (DateTime.TryParse(V, out T)) C.Expires = T; else DTrace.Log("Cookie", "Warning! Unable to parse expiration date string: " + V);
+                        if (DateTime.TryParse(V, CultureInfo.InvariantCulture, DateTimeStyles.None, out T)) C.Expires = T; else DTrace.Log("Cookie", "Warning! Unable to parse expiration date string: " + V);
                     }
                     else if (N == "SECURE")
                     {
@@ -415,7 +415,7 @@ namespace StockSubmitter.Net
                 rawdirectives[i] = rawdirectives[i].Trim();
                 int len = rawdirectives[i].Length;
                 // If the entry ends with Expires= it means the comma was used for that
-                if (i < count - 1 && rawdirectives[i].Substring(0, len - 3).Replace(" ", "", StringComparison.Ordinal).ToUpperInvariant().EndsWith("EXPIRES=", StringComparison.Ordinal))
+                if (i < count - 1 && rawdirectives[i].Substring(0, Math.Max(len - 3, 0)).Replace(" ", "", StringComparison.Ordinal).ToUpperInvariant().EndsWith("EXPIRES=", StringComparison.Ordinal))
                 {
                     // Puts back the comma the split removed and skips the next piece, since it has
                     // been used here.
@@ -437,13 +437,14 @@ namespace StockSubmitter.Net
         {
             try
             {
-                // CookieContainer.Add throws CookieException for a name or value it rejects, so a
-                // throwaway container is used as the validity test.
+                // CookieContainer.Add throws CookieException for a name or value it rejects, and
+                // ArgumentException for an empty domain, so a throwaway container is used as the
+                // validity test.
                 CookieContainer testContainer = new CookieContainer();
                 testContainer.Add(cookie);
                 return true;
             }
-            catch (CookieException ex)
+            catch (Exception ex) when (ex is CookieException || ex is ArgumentException)
             {
                 errmsg = ex.Message;
                 return false;
@@ -459,12 +460,15 @@ namespace StockSubmitter.Net
             {
                 // The cache is static and shared by all holders, so each wrong-domain cookie name
                 // is logged once per host for the life of the process.
-                if (!wrongdomainmsgcache.ContainsKey(uridomain))
-                    wrongdomainmsgcache[uridomain] = new Dictionary<string, bool>();
-                if (!wrongdomainmsgcache[uridomain].ContainsKey(cookie.Name))
+                lock (wrongdomainmsgcache)
                 {
-                    wrongdomainmsgcache[uridomain][cookie.Name] = true;
-                    DTrace.Log(stockid, "[Cookie] Ignoring cookie " + cookie.Name + " with a wrong domain: " + cookie.Domain + "; url host = " + uridomain);
+                    if (!wrongdomainmsgcache.ContainsKey(uridomain))
+                        wrongdomainmsgcache[uridomain] = new Dictionary<string, bool>();
+                    if (!wrongdomainmsgcache[uridomain].ContainsKey(cookie.Name))
+                    {
+                        wrongdomainmsgcache[uridomain][cookie.Name] = true;
+                        DTrace.Log(stockid, "[Cookie] Ignoring cookie " + cookie.Name + " with a wrong domain: " + cookie.Domain + "; url host = " + uridomain);
+                    }
                 }
                 return false;
             }

@@ -139,17 +139,20 @@ namespace StockSubmitter.Net
         /// </summary>
         public CookieHolder GetCookieCollection(string key)
         {
-            if (cache.ContainsKey(key))
-                return cache[key];
-            string filepath = GetCookieFilePath(key);
-            if (File.Exists(filepath))
+            lock (locker)
             {
-                CookieHolder cookies = LoadCookieFile(filepath);
-                if (!cache.ContainsKey(key))
-                    cache[key] = cookies;
-                return cookies;
+                if (cache.ContainsKey(key))
+                    return cache[key];
+                string filepath = GetCookieFilePath(key);
+                if (File.Exists(filepath))
+                {
+                    CookieHolder cookies = LoadCookieFile(filepath);
+                    if (!cache.ContainsKey(key))
+                        cache[key] = cookies;
+                    return cookies;
+                }
+                return null;
             }
-            return null;
         }
 
         /// <summary>

@@ -125,15 +125,17 @@ namespace StockSubmitter.Net {
 			TaskCompletionSource<HTTPRequestResult> tasksrc = new TaskCompletionSource<HTTPRequestResult>();
 			HTTPRequestTask task = new HTTPRequestTask();
 			RegisteredWaitHandle rwh = null;
+			CancellationTokenRegistration ctr = default;
 			object lckr = new object();
 			bool ended = false;
+			bool queued = false;
 
 			Debug.DTrace.Log(req.GetStockID(),"Request started: " + req.Parameters.Method.ToString().ToUpperInvariant() + " " + req.Parameters.URL + " [POST " + (req.Parameters.HasUploadProgressHandler || req.Parameters.IsLong ? "-cut-" : req.Parameters.GetPostForReport()) + "] Headers [" + String.Join(" | ",req.Parameters.CustomHeaders) + "]");
 
 			// Runs once, with no timeout, when the worker sets task.WaitHandle; the request only
 			// starts here. Once ended is set, it does nothing.
 			rwh=ThreadPool.RegisterWaitForSingleObject(task.WaitHandle,(object state,bool timedout) => {
-				lock(this.locker) {
+				lock(lckr) {
 					if(ended)
 						return;
 					ended=true;
@@ -143,6 +145,7 @@ namespace StockSubmitter.Net {
 
 				start=DateTime.Now;
 				req.ExecuteWithClient(token).ContinueWith((Task<HTTPRequestResult> tsk) => {
+					ctr.Dispose();
 					if(!preservedata)
 						req.ReleaseMemory();
 
@@ -160,7 +163,7 @@ namespace StockSubmitter.Net {
 			},null,-1,true);
 
 			// Cancellation completes the task with RequestAborted rather than as canceled.
-			token.Register(() => {
+			ctr=token.Register(() => {
 				if(!preservedata)
 					req.ReleaseMemory();
 
@@ -171,8 +174,13 @@ namespace StockSubmitter.Net {
 					ended=true;
 				}
 
-				lock(this.locker)
+				lock(this.locker) {
 					task.Canceled=true;
+					// A task the worker already took out of its queue holds a slot that no request
+					// will give back now.
+					if(queued && !(islong ? this.longqueue : this.shortqueue).Contains(task))
+						TaskCompleted(islong);
+				}
 
 				rwh.Unregister(task.WaitHandle);
 
@@ -180,6 +188,7 @@ namespace StockSubmitter.Net {
 			});
 
 			lock(this.locker) {
+				queued=true;
 				if(islong) {
 					// Priority requests go to the front, so among several priority requests the
 					// newest runs first.
@@ -284,7 +293,7 @@ namespace StockSubmitter.Net {
 				default: {
 						if(this.facc.Stream.Position != offset)
 							this.facc.Stream.Seek(offset,SeekOrigin.Begin);
-						this.facc.Stream.Read(dst,dstoffset,length);
+						this.facc.Stream.ReadExactly(dst,dstoffset,length);
 						break;
 					}
 			}

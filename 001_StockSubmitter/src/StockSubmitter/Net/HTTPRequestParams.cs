@@ -51,6 +51,9 @@ namespace StockSubmitter.Net
             MultiPart = copy.MultiPart;
             Binary = copy.Binary;
             Options = copy.Options;
+            Delete = copy.Delete;
+            Head = copy.Head;
+            Patch = copy.Patch;
             KeepAlive = copy.KeepAlive;
             IsPUT = copy.IsPUT;
             AutoReleaseStreams = copy.AutoReleaseStreams;
@@ -70,6 +73,7 @@ namespace StockSubmitter.Net
             }
 
             PostStream = copy.PostStream;
+            IsStreamPOST = copy.IsStreamPOST;
             if (copy.PostFields != null)
             {
                 foreach (var item in copy.PostFields)
@@ -101,13 +105,13 @@ namespace StockSubmitter.Net
         }
 
         /// <summary>
-        /// Reads from the current position in a single Read call. This is only reached for streams
-        /// shorter than filereadlimit, so the length fits in an int.
+        /// Reads from the current position until the buffer is full or the stream ends. This is
+        /// only reached for streams shorter than filereadlimit, so the length fits in an int.
         /// </summary>
         private static byte[] ReadFile(Stream s)
         {
             var ret = new byte[s.Length];
-            _ = s.Read(ret, 0, (int)s.Length);
+            _ = s.ReadAtLeast(ret, ret.Length, false);
             return ret;
         }
 
@@ -746,13 +750,18 @@ namespace StockSubmitter.Net
 
         /// <summary>
         /// Headers from the previous request overwrite any with the same name already set here.
+        /// Redirected to another origin, only the headers in copyheadersonredirection are carried.
         /// Accept is copied separately, because SetCustomHeader keeps it out of CustomHeaders.
         /// </summary>
         public HTTPRequestParams RedirectedFrom(HTTPRequest prevreq)
         {
+            var sameorigin = IsSameOrigin(prevreq.Parameters.URL);
             foreach (var item in prevreq.Parameters.CustomHeaders)
             {
-                _ = AddCustomHeader(item.Key, item.Value);
+                if (sameorigin || copyheadersonredirection.ContainsKey(item.Key))
+                {
+                    _ = AddCustomHeader(item.Key, item.Value);
+                }
             }
 
             Referer = prevreq.Parameters.Referer;

@@ -58,7 +58,7 @@ namespace StockSubmitter.Net
                     if (mppost != null)
                         mppost.Read(buf, written, (int)rem);
                     else if (datastream != null)
-                        datastream.Read(buf);
+                        datastream.ReadExactly(buf, 0, (int)rem);
                     Span<byte> towrite = mppost != null || datastream != null ? new Span<byte>(buf, 0, (int)rem) : new Span<byte>(data, (int)written, (int)rem);
                     stream.Write(towrite);
                     stream.Flush();

@@ -37,8 +37,8 @@ namespace StockSubmitterEngine.Net
             // ...) reports 350.
             accdone = done;
             accelapsed = elapsed;
-            done = 0;
-            elapsed = TimeSpan.Zero;
+            done = accdone;
+            elapsed = accelapsed;
         }
     }
 }

@@ -19,7 +19,8 @@ internal static class FSTools {
     /// </summary>
     private const int copybuffersize = 10 * 1024 * 1024;
     /// <summary>
-    /// Copies src.Length bytes from src's current position, so src must support Length.
+    /// Copies up to src.Length bytes from src's current position, stopping at its end, so src
+    /// must support Length.
     /// </summary>
     public static void CopyStream(Stream src, Stream dst) {
         byte[] buffer;
@@ -29,12 +30,13 @@ internal static class FSTools {
         // 4,000-byte buffer, and an empty one writes nothing.
         if (totalsize < copybuffersize) {
             buffer = new byte[totalsize];
-            src.Read(buffer, 0, (int)totalsize);
-            dst.Write(buffer, 0, (int)totalsize);
+            var cnt = src.ReadAtLeast(buffer, (int)totalsize, false);
+            dst.Write(buffer, 0, cnt);
         } else {
             buffer = new byte[copybuffersize];
             while (copied < totalsize) {
                 var cnt = src.Read(buffer, 0, copybuffersize);
+                if (cnt == 0) break;
                 dst.Write(buffer, 0, cnt);
                 copied += cnt;
             }

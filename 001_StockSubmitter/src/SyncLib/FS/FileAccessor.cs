@@ -42,12 +42,13 @@ namespace SyncLib.FS
 		public static bool CheckIfDirectoryIsBusy(string path)
 		{
 			bool busy=false;
-			foreach (var kvp in locks)
-				if (kvp.Key.ToLower().StartsWith(path))
-				{
-					busy = true;
-					break;
-				}
+			lock (locker)
+				foreach (var kvp in locks)
+					if (kvp.Key.ToLower().StartsWith(path))
+					{
+						busy = true;
+						break;
+					}
 			return busy;
 		}
 
@@ -61,20 +62,26 @@ namespace SyncLib.FS
 
 		private static void LogOperation(FileAccessorOperations op, string id)
 		{
-			if (!oplogs.ContainsKey(id))
-				oplogs[id] = new List<FileAccessorOperation>();
-			oplogs[id].Add(new FileAccessorOperation(op, Debug.Backtrace.FormatStackTrace(1, null)));
+			lock (oplogs)
+			{
+				if (!oplogs.ContainsKey(id))
+					oplogs[id] = new List<FileAccessorOperation>();
+				oplogs[id].Add(new FileAccessorOperation(op, Debug.Backtrace.FormatStackTrace(1, null)));
+			}
 		}
 
 		private static string FormatOperationLog(string id)
 		{
 			var lines = new List<string>();
-			if (!oplogs.ContainsKey(id))
-				return "No operations found in the log for this ID (" + id + ").\nExisting IDs:\n" + string.Join("\n", oplogs.Keys.ToArray());
-			var ops = oplogs[id];
-			var len = ops.Count;
-			for (int i = 0; i < len; i++)
-				lines.Add(ops[i].ToString());
+			lock (oplogs)
+			{
+				if (!oplogs.ContainsKey(id))
+					return "No operations found in the log for this ID (" + id + ").\nExisting IDs:\n" + string.Join("\n", oplogs.Keys.ToArray());
+				var ops = oplogs[id];
+				var len = ops.Count;
+				for (int i = 0; i < len; i++)
+					lines.Add(ops[i].ToString());
+			}
 			return string.Join("\n\n", lines.ToArray());
 		}
 
@@ -124,6 +131,7 @@ namespace SyncLib.FS
 				{
 					locks.Remove(id);
 					lockrefcounters.Remove(id);
+					lock (oplogs) oplogs.Remove(id);
 					return;
 				}
 				lockrefcounters[id]--;
@@ -131,6 +139,7 @@ namespace SyncLib.FS
 				{
 					locks.Remove(id);
 					lockrefcounters.Remove(id);
+					lock (oplogs) oplogs.Remove(id);
 				}
 			}
 		}
@@ -150,7 +159,8 @@ namespace SyncLib.FS
 					return new MemoryStream(cache[id]);
 				}
 				cache[id] = FSTools.ReadFileIntoBuffer(path);
-				refcounters[id] = 1;
+				// Readers of a copy that a writer has since dropped still count until released.
+				refcounters[id] = refcounters.GetValueOrDefault(id) + 1;
 				return new MemoryStream(cache[id]);
 			}
 		}
@@ -194,11 +204,14 @@ namespace SyncLib.FS
 				}
 				else if (mode == FileAccessorModes.Write)
 				{
+					// A writer holds the lock, so the next cached reader loads the new content.
+					lock (cache) cache.Remove(id);
 					Stream = File.Open(path, FileMode.Create, FileAccess.Write, FileShare.Write);
 					return;
 				}
 				else if (mode == FileAccessorModes.Append)
 				{
+					lock (cache) cache.Remove(id);
 					Stream = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.Write);
 					return;
 				}
@@ -210,9 +223,15 @@ namespace SyncLib.FS
 				ReleaseLock(id);
 				throw;
 			}
-			// Cached readers give the lock back as soon as the buffer is loaded.
-			Stream = ObtainCachedCopy(id, path);
-			ReleaseLock(id);
+			// Cached readers give the lock back as soon as the buffer is loaded, or fails to load.
+			try
+			{
+				Stream = ObtainCachedCopy(id, path);
+			}
+			finally
+			{
+				ReleaseLock(id);
+			}
 			return;
 		}
 

@@ -27,8 +27,12 @@ namespace SyncLib.Submit
             if (len > 65000)
             {
                 var sb=new StringBuilder();
-                for (int i = 0; i < len; i+=65000)
-                    sb.Append(Uri.EscapeDataString((i + 65000 < len) ? s.Substring(i, 65000) : s.Substring(i)).Replace("%20", "+").Replace("'", "%27").Replace("~", "%7E"));
+                for (int i = 0, n; i < len; i+=n)
+                {
+                    // A slice never ends between the two halves of a surrogate pair.
+                    n = (i + 65000 < len && char.IsHighSurrogate(s[i + 64999])) ? 64999 : 65000;
+                    sb.Append(Uri.EscapeDataString((i + n < len) ? s.Substring(i, n) : s.Substring(i)).Replace("%20", "+").Replace("'", "%27").Replace("~", "%7E"));
+                }
                 return sb.ToString();
             }
 			return Uri.EscapeDataString(s).Replace("%20", "+").Replace("'", "%27").Replace("~", "%7E");
