@@ -33,12 +33,10 @@ namespace StockSubmitterEngine.Net
 
         public void AccumulateData()
         {
-            // Folds the current figures into the base. After 300 bytes, a later ProgressData(50,
-            // ...) reports 350.
+            // Folds the current figures, which already include the base, into the base. After 300
+            // bytes, a later ProgressData(50, ...) reports 350.
             accdone = done;
             accelapsed = elapsed;
-            done = accdone;
-            elapsed = accelapsed;
         }
     }
 }
